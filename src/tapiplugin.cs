@@ -87,6 +87,25 @@ namespace ValleRix.Tapi
 		}
 
 		/// <summary>
+		/// Register for the call notifications of the line named DeviceName, whatever its case.
+		/// </summary>
+		private void RegisterAddress()
+		{
+			if (iNotificationToken != 0)
+				p_tapi.UnregisterNotifications(iNotificationToken);
+			iNotificationToken = 0;
+			foreach (ITAddress address in (ITCollection)p_tapi.Addresses)
+			{
+				if (string.Equals(address.AddressName, p_DeviceName, StringComparison.OrdinalIgnoreCase))
+				{
+					p_tapi.EventFilter = (int)(TAPI_EVENT.TE_CALLNOTIFICATION | TAPI_EVENT.TE_CALLINFOCHANGE);
+					iNotificationToken = p_tapi.RegisterCallNotifications(address, true, fOwner, TapiConstants.TAPIMEDIATYPE_AUDIO, 0);
+					break;
+				}
+			}
+		}
+
+		/// <summary>
 		/// Initialize TAPI connection for application.
 		/// </summary>
 
@@ -94,6 +113,7 @@ namespace ValleRix.Tapi
 		{
 			p_tapi = new TAPIClass();
 			p_tapi.Initialize();
+			p_tapi.Event += new ITTAPIEventNotification_EventEventHandler(p_tapi_Event);
 		}
 
 		/// <summary>
