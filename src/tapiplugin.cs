@@ -244,7 +244,7 @@ namespace ValleRix.Tapi
 					break;
 
 			}
-			if(raiseEvent)
+			if(raiseEvent && pbInitialized)
 			{
 				// The handler is copied to a local so a concurrent remove between the null check
 				// and the call cannot leave it null.

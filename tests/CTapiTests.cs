@@ -61,6 +61,20 @@ namespace ValleRix.Tapi.Tests
 		}
 
 		[Fact]
+		public void OnlyClientWithTheAccessCodeHearsCalls()
+		{
+			Line line = new Line("Locked");
+			List<string> numbers = new List<string>();
+			new CTapi("Locked").IncomingCall += numbers.Add;
+			Client("CocaCola", "Locked", numbers);
+			line.Offer(CALL_STATE.CS_OFFERING, "0612345678");
+			Assert.Empty(numbers);
+			Client(AccessCode, "Locked", numbers);
+			line.Offer(CALL_STATE.CS_OFFERING, "0612345678");
+			Assert.Equal(new[] { "0612345678" }, numbers);
+		}
+
+		[Fact]
 		public void NoEventAfterTerminate()
 		{
 			Line line = new Line("Closed");
