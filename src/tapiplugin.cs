@@ -2,6 +2,7 @@ using TAPI3Lib;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System;
+using System.Collections.Generic;
 
 
 namespace ValleRix.Tapi
@@ -23,7 +24,7 @@ namespace ValleRix.Tapi
 	{
 		private TAPI3Lib.TAPI p_tapi = null;	// TAPI Instance
 		private int iNotificationToken = 0;
-		private bool fTransferred = false;
+		private HashSet<ITCallInfo> transferredCalls = new HashSet<ITCallInfo>();
 		private bool pbInitialized = false;
 
 		public CTapi()
@@ -154,10 +155,6 @@ namespace ValleRix.Tapi
 			}
 		}
 
-		/// <summary>
-		/// fTransferred is one field shared by all calls, so events of interleaved calls overwrite
-		/// each other's transfer state.
-		/// </summary>
 		private void p_tapi_Event(TAPI_EVENT TapiEvent, object pEvent)
 		{
 			bool raiseEvent = false;
@@ -181,18 +178,18 @@ namespace ValleRix.Tapi
 					// so the call is marked as transferred and no event fires yet.
 					if(callerNumber.Length > 0 && callerNumber.Length < 6 && objCall.CallState == CALL_STATE.CS_CONNECTED)
 					{
-						fTransferred = true;
+						transferredCalls.Add(objCall);
 					}		
 					else
 					{
-						fTransferred = false;
+						transferredCalls.Remove(objCall);
 						// An offering call with a long or missing caller id fires at once; with no
 						// caller id the event carries an empty string.
 						if( objCall.CallState == CALL_STATE.CS_OFFERING)
 						{
 							if(callerNumber.Length > 0 && callerNumber.Length < 6)
 							{
-								fTransferred = true;
+								transferredCalls.Add(objCall);
 							}
 							else
 							{
@@ -205,7 +202,7 @@ namespace ValleRix.Tapi
 							{
 								raiseEvent = false;
 							}
-							fTransferred = true;
+							transferredCalls.Add(objCall);
 						}
 					}
 					try{
@@ -225,15 +222,15 @@ namespace ValleRix.Tapi
 					catch{ // no caller id
 					}
 
-					// Only numbers longer than six characters count as external; exactly six never
-					// fires. Clearing fTransferred makes a transferred call fire once.
-					if(callerNumber.Length > 6)
+					// Numbers of six characters or more count as external, as on a call notification.
+					// Taking the call out of transferredCalls makes a transferred call fire once.
+					if(callerNumber.Length >= 6)
 					{
 						if(objCall.CallState == CALL_STATE.CS_CONNECTED || objCall.CallState == CALL_STATE.CS_OFFERING)
 						{
-							if(fTransferred)
+							if(transferredCalls.Contains(objCall))
 							{
-								fTransferred = false;
+								transferredCalls.Remove(objCall);
 								raiseEvent = true;
 							}
 						}

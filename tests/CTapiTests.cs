@@ -35,9 +35,10 @@ namespace ValleRix.Tapi.Tests
 			Client(AccessCode, "Internal", numbers);
 			PhoneCall call = line.Offer(CALL_STATE.CS_CONNECTED, "204");
 			Assert.Empty(numbers);
+			line.Offer(CALL_STATE.CS_OFFERING, "0612345678");
 			call.Change(CALL_STATE.CS_CONNECTED, "0698765432");
 			call.Change(CALL_STATE.CS_CONNECTED, "0698765432");
-			Assert.Equal(new[] { "0698765432" }, numbers);
+			Assert.Equal(new[] { "0612345678", "0698765432" }, numbers);
 		}
 
 		[Fact]

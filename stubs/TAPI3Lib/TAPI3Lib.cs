@@ -48,8 +48,6 @@ namespace TAPI3Lib
 		{
 			get
 			{
-				if (!running.Contains(this))
-					throw new COMException("TAPI is not initialized");
 				return Line.inService;
 			}
 		}
