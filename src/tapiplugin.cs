@@ -167,8 +167,7 @@ namespace ValleRix.Tapi
 			{
 
 				case TAPI_EVENT.TE_CALLNOTIFICATION:
-					ITCallNotificationEvent callNotification = ((ITCallNotificationEvent)(pEvent));
-					objCall = callNotification.Call;
+					objCall = ((ITCallNotificationEvent)pEvent).Call;
 					try{ 
 						callerNumber = objCall.get_CallInfoString(TAPI3Lib.CALLINFO_STRING.CIS_CALLERIDNUMBER); 
 					}
@@ -214,8 +213,7 @@ namespace ValleRix.Tapi
 					break;
 
 				case TAPI_EVENT.TE_CALLINFOCHANGE:
-					ITCallInfoChangeEvent callInfoChangeEvent = ((ITCallInfoChangeEvent)(pEvent));
-					objCall = callInfoChangeEvent.Call;
+					objCall = ((ITCallInfoChangeEvent)pEvent).Call;
 					try{ 
 						callerNumber = objCall.get_CallInfoString(TAPI3Lib.CALLINFO_STRING.CIS_CALLERIDNUMBER); 
 					}
